@@ -161,10 +161,10 @@ internal sealed class TrayApp : ApplicationContext
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "notepad.exe"))
             {
-                // Launches notepad by full path without the shell; ArgumentList handles quoting of
-                // a path with spaces.
+                // Launches notepad by full path without the shell; the quotes keep a path with
+                // spaces one argument.
                 UseShellExecute = false,
-                ArgumentList = { Settings.FilePath }
+                Arguments = "\"" + Settings.FilePath + "\""
             });
         }
         catch (Exception e) { Log.Write("notepad: " + e.Message); }
@@ -203,7 +203,7 @@ internal static class Startup
         {
             using var k = Registry.CurrentUser.CreateSubKey(RunKey);
             // Quoted so the Run entry still works when the path contains spaces.
-            if (on) k.SetValue(Name, "\"" + Environment.ProcessPath + "\"");
+            if (on) k.SetValue(Name, "\"" + Application.ExecutablePath + "\"");
             else k.DeleteValue(Name, false);
         }
         catch (Exception e) { Log.Write("startup: " + e.Message); }

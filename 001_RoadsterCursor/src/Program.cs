@@ -50,7 +50,8 @@ public static class Program
         // As a second instance: say goodbye, never draw a cursor
         if (!first) return 0;
 
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        // DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2, what SetHighDpiMode(PerMonitorV2) sets on .NET 8
+        Native.SetProcessDpiAwarenessContext(new IntPtr(-4));
         // Restore after a previous crash, before painting anything
         CursorGuard.RestoreSystem();
         CursorGuard.Init();
@@ -91,10 +92,10 @@ public static class Program
     {
         try
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!)
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath)
             {
                 UseShellExecute = false, CreateNoWindow = true,
-                ArgumentList = { "--watchdog", Environment.ProcessId.ToString() }
+                Arguments = "--watchdog " + System.Diagnostics.Process.GetCurrentProcess().Id
             });
         }
         catch (Exception ex) { Log.Write("watchdog: " + ex.Message); }

@@ -154,7 +154,8 @@ public sealed class Settings
             File.WriteAllText(tmp, Serialize(), new UTF8Encoding(false));
             // The real file is only replaced by a complete copy, so a reader never sees it half
             // written.
-            File.Move(tmp, FilePath, true);
+            if (File.Exists(FilePath)) File.Replace(tmp, FilePath, null);
+            else File.Move(tmp, FilePath);
         }
         catch { /* cursor app, not worth a message box */ }
     }

@@ -18,16 +18,16 @@ public abstract class Scratch
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "roadster tests " + Process.GetCurrentProcess().Id);
     private static int _count;
     /// <summary>
-    /// This test's own folder for the stand-in for Windows.
+    /// This test's own folder, and in it the folder for the stand-in for Windows.
     /// </summary>
-    protected readonly string Stand;
+    protected readonly string Own, Stand;
 
     protected Scratch()
     {
-        var own = Path.Combine(Root, (++_count).ToString());
-        Stand = Path.Combine(own, "win32");
+        Own = Path.Combine(Root, (++_count).ToString());
+        Stand = Path.Combine(Own, "win32");
         Directory.CreateDirectory(Stand);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(own, "data"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Own, "data"));
         Environment.SetEnvironmentVariable("WIN32_STAND_IN", Stand);
         Log.On = false;
     }

@@ -70,7 +70,7 @@ public class TrayTests : Scratch
     }).GetAwaiter().GetResult();
 
     [Fact]
-    public void MainRunsOneTrayInstanceUntilTheExitEvent()
+    public async Task MainRunsOneTrayInstanceUntilTheExitEvent()
     {
         int rc = -1;
         var run = OnUi(() => rc = Program.Main(new string[0]));
@@ -83,7 +83,7 @@ public class TrayTests : Scratch
         Assert.DoesNotContain(Calls().Skip(before), l => l.Contains("restored"));
 
         Assert.Equal(0, Program.Main(new[] { "--exit" }));
-        Assert.True(run.Wait(5000));
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(5000)));
         Assert.Equal(0, rc);
         Assert.Contains(Calls().Skip(before), l => l.Contains("hook removed"));
         Assert.Equal("SystemParametersInfo cursors restored", Calls().Last());

@@ -8,12 +8,12 @@ namespace RoadsterCursor;
 
 internal sealed class CarLogic
 {
-    public const int Frames = 32;
-    public const double FrameDeg = 360.0 / Frames;
+    private const int Frames = 32;
+    private const double FrameDeg = 360.0 / Frames;
     /// <summary>
     /// Each sheet cell is this many pixels per sheet scale.
     /// </summary>
-    public const int CellPx = 64;
+    private const int CellPx = 64;
     private const double TurnDegPerSec = 540;
     /// <summary>
     /// Logical pixels per second below which the car counts as standing.

@@ -79,8 +79,8 @@ internal sealed class DesktopState
     private static bool Fullscreen(IntPtr hwnd, string? cls)
     {
         if (hwnd == IntPtr.Zero || ShellClasses.Contains(cls)) return false;
-        // MONITOR_DEFAULTTONEAREST
         var mi = new Native.MONITORINFO { cbSize = System.Runtime.InteropServices.Marshal.SizeOf<Native.MONITORINFO>() };
+        // 2 = MONITOR_DEFAULTTONEAREST
         if (!Native.GetWindowRect(hwnd, out var r) || !Native.GetMonitorInfo(Native.MonitorFromWindow(hwnd, 2), ref mi)) return false;
         var m = mi.rcMonitor;
         return r.L <= m.L && r.T <= m.T && r.R >= m.R && r.B >= m.B;

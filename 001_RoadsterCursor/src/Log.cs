@@ -12,7 +12,7 @@ internal static class Log
 
     public static volatile bool On;
 
-    public static string FilePath => Path.Combine(Settings.Dir, "log.txt");
+    private static string FilePath => Path.Combine(Settings.Dir, "log.txt");
 
     public static void Write(string msg) { if (On) Force(msg); }
 

@@ -198,13 +198,14 @@ public class TrayTests : Scratch
     }
 
     [Fact]
-    public void ExitStopsTheHookAndOverlayThenRestores() => With(app =>
+    public Task ExitStopsTheHookAndOverlayThenRestores() => OnUi(() =>
     {
+        var app = Start();
         WaitForCall("layered window shown");
         var mark = Calls().Length;
         app.ExitThread();
         var calls = Calls().Skip(mark).ToList();
-        Assert.True(calls.FindIndex(l => l.Contains("hook removed")) < calls.FindIndex(l => l.Contains("cursors restored")));
+        Assert.InRange(calls.FindIndex(l => l.Contains("hook removed")), 0, calls.FindIndex(l => l.Contains("cursors restored")));
         Assert.Contains(calls, l => l.Contains("layered window hidden"));
         Assert.False(CursorGuard.Applied);
         Assert.False(Tray(app).Visible);

@@ -88,6 +88,10 @@ public class RulesTests : Scratch
         s.Exceptions.Add("tool.exe");
         s.Save();
         Assert.Equal(s.Serialize(), Settings.Load().Serialize());
+        // A file that can't be read for a moment, as while an editor saves it, keeps its contents.
+        using (new FileStream(Settings.FilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.True(Settings.Load().Enabled);
+        Assert.Equal(s.Serialize(), File.ReadAllText(Settings.FilePath));
 
         var huge = new string('#', Settings.MaxFileBytes * 4 + 1);
         File.WriteAllText(Settings.FilePath, huge);

@@ -136,9 +136,10 @@ public sealed class Settings
             if (fi.Exists)
                 return new Settings();
         }
-        catch { }
-        // Reached when no file exists or reading it threw; the defaults are written so there is a
-        // file to edit.
+        // A file that exists but can't be read just now, as while an editor saves it, is left
+        // alone too.
+        catch { return new Settings(); }
+        // Reached when no file exists; the defaults are written so there is a file to edit.
         var fresh = new Settings();
         fresh.Save();
         return fresh;

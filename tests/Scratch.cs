@@ -32,7 +32,14 @@ public abstract class Scratch
         Log.On = false;
     }
 
-    protected void Desktop(params string[] lines) => File.WriteAllLines(Path.Combine(Stand, "desktop"), lines);
+    /// <summary>Written whole beside it and then moved over it, so the stand-in never reads it half written.</summary>
+    protected void Desktop(params string[] lines)
+    {
+        var file = Path.Combine(Stand, "desktop");
+        File.WriteAllLines(file + ".tmp", lines);
+        if (File.Exists(file)) File.Replace(file + ".tmp", file, null);
+        else File.Move(file + ".tmp", file);
+    }
 
     /// <summary>The details of the stand-in's log lines of the given process, this one by default.</summary>
     protected string[] Calls(int? pid = null)

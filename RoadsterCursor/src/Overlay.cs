@@ -22,7 +22,7 @@ internal sealed class Overlay : IDisposable
     /// <summary>
     /// Created in Start and joined in Stop; null until Start runs, which Stop tolerates.
     /// </summary>
-    private Thread? _t;
+    private Thread? _thread;
     /// <summary>
     /// Checked once per loop pass, so after Stop clears it the loop ends within one sleep (at most
     /// 40 ms), well inside Stop's one-second join.
@@ -85,15 +85,15 @@ internal sealed class Overlay : IDisposable
     {
         _run = true;
         // As a background thread it does not keep the process alive once the UI thread ends.
-        _t = new Thread(Loop) { IsBackground = true, Name = "RoadsterOverlay", Priority = ThreadPriority.AboveNormal };
-        _t.Start();
+        _thread = new Thread(Loop) { IsBackground = true, Name = "RoadsterOverlay", Priority = ThreadPriority.AboveNormal };
+        _thread.Start();
     }
 
     public void Stop()
     {
         _run = false;
         // Exceptions from Join are swallowed so Stop and Dispose never throw.
-        try { _t?.Join(1000); } catch { }
+        try { _thread?.Join(1000); } catch { }
     }
 
     public void Dispose() => Stop();
@@ -263,9 +263,9 @@ internal sealed class Overlay : IDisposable
     {
         var clock = Stopwatch.StartNew();
         double lastTime = 0;
-        // lastHidden is the time of the last ShowCar call; -1000 lets the first call pass the 40
+        // lastShowCar is the time of the last ShowCar call; -1000 lets the first call pass the 40
         // ms gate.
-        long lastZ = 0, lastHidden = -1000;
+        long lastZ = 0, lastShowCar = -1000;
         long lastMove = 0;                              // any movement wakes us early
         Native.CURSORINFO ci = default;
         // X set to int.MinValue makes the first real position count as a move, so the scale gets
@@ -367,8 +367,8 @@ internal sealed class Overlay : IDisposable
                 { frameStale = true; lastMove = tMs; }
                 // The car cursor is replaced at most once every 40 ms, however often the frame
                 // changes.
-                if (frameStale && tMs - lastHidden >= 40)
-                { CursorGuard.ShowCar(_bits, _win); lastHidden = tMs; frameStale = false; }
+                if (frameStale && tMs - lastShowCar >= 40)
+                { CursorGuard.ShowCar(_bits, _win); lastShowCar = tMs; frameStale = false; }
                 continue;
             }
             // Coming from shell mode the car cursor is taken out again and the frame redrawn.

@@ -29,7 +29,7 @@ internal sealed class TrayApp : ApplicationContext
     private readonly IntPtr _hook;
     private readonly ToolStripMenuItem _on, _startup;
     private readonly ToolStripMenuItem[] _sizes = new ToolStripMenuItem[3];
-    private Settings _s;
+    private Settings _settings;
     private DateTime _stamp;
     /// <summary>
     /// Foreground events also call Poll, so the counter can reach 20 in less than two seconds.
@@ -43,10 +43,10 @@ internal sealed class TrayApp : ApplicationContext
 
     public TrayApp()
     {
-        _s = Settings.Load();
-        Log.On = _s.Log;
+        _settings = Settings.Load();
+        Log.On = _settings.Log;
         _stamp = Stamp();
-        _overlay.SizeMul = (float)_s.Size;
+        _overlay.SizeMul = (float)_settings.Size;
         _overlay.Start(); // worker thread owns every GDI draw
         // Runs before the menu and icon are built, which is why Poll and Sync check _tray and _on
         // for null.
@@ -106,9 +106,9 @@ internal sealed class TrayApp : ApplicationContext
                 var st = Stamp();
                 // Reapplies everything the constructor applied from settings, not just the
                 // reloaded object.
-                if (st != _stamp) { _stamp = st; _s = Settings.Load(); Log.On = _s.Log; _overlay.SizeMul = (float)_s.Size; Sync(); }
+                if (st != _stamp) { _stamp = st; _settings = Settings.Load(); Log.On = _settings.Log; _overlay.SizeMul = (float)_settings.Size; Sync(); }
             }
-            bool want = _desk.Evaluate(_s);
+            bool want = _desk.Evaluate(_settings);
             _overlay.ShellMode = _desk.ShellBand; // icon rows: ring only under the pointer
             // Only a change of state calls CursorGuard, so hide and restore are not repeated every
             // tick.
@@ -134,28 +134,28 @@ internal sealed class TrayApp : ApplicationContext
     /// <summary>
     /// Polls at once so the cursor changes without waiting for the timer.
     /// </summary>
-    private void Toggle() { _s.Enabled = !_s.Enabled; SaveS(); Sync(); Poll(); }
-    private void SetSize(double v) { _s.Size = v; _overlay.SizeMul = (float)v; SaveS(); Sync(); }
+    private void Toggle() { _settings.Enabled = !_settings.Enabled; SaveSettings(); Sync(); Poll(); }
+    private void SetSize(double v) { _settings.Size = v; _overlay.SizeMul = (float)v; SaveSettings(); Sync(); }
     /// <summary>
     /// Without updating the stamp, the next mtime check would see this save and reload the file
     /// needlessly.
     /// </summary>
-    private void SaveS() { _s.Save(); _stamp = Stamp(); } // re-arm our own detector after a menu save
+    private void SaveSettings() { _settings.Save(); _stamp = Stamp(); } // re-arm our own detector after a menu save
 
     private void Sync()
     {
         if (_on == null) return;
-        _on.Checked = _s.Enabled;
+        _on.Checked = _settings.Enabled;
         // Compared with a tolerance because these are doubles; a size matching no entry leaves all
         // three unchecked.
-        for (int i = 0; i < 3; i++) _sizes[i].Checked = Math.Abs(Settings.Sizes[i] - _s.Size) < 0.01;
+        for (int i = 0; i < 3; i++) _sizes[i].Checked = Math.Abs(Settings.Sizes[i] - _settings.Size) < 0.01;
         _startup.Checked = Startup.IsOn();
     }
 
     private void OpenSettings()
     {
         // Writes the current settings first so the editor opens an existing file.
-        if (!File.Exists(Settings.FilePath)) _s.Save();
+        if (!File.Exists(Settings.FilePath)) _settings.Save();
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(

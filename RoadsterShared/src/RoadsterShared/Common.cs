@@ -33,7 +33,7 @@ namespace RoadsterShared {
         public const string Manifest = App + ".files";
 
         [DllImport("user32.dll", EntryPoint = "SystemParametersInfo")]
-        static extern bool SystemParametersInfo(uint a, uint b, IntPtr c, uint d);
+        static extern bool SystemParametersInfo(uint uiAction, uint uiParam, IntPtr pvParam, uint fWinIni);
         [DllImport("kernel32.dll", EntryPoint = "SetDefaultDllDirectories")]
         static extern bool SetDefaultDllDirectories(uint flags);
 

@@ -1,5 +1,5 @@
 /*
- * The rules the jobs rest on: Rules' decisions, DesktopState's reading of the desktop, Settings'
+ * The rules the tray app rests on: Rules' decisions, DesktopState's reading of the desktop, Settings'
  * lenient parsing and whole saves, the log's size cap and the car model's frames and modes.
  */
 using RoadsterCursor;

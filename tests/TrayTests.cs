@@ -1,5 +1,5 @@
 /*
- * The tray app's jobs, through TrayApp and Program as the program joins them, on the stand-in's
+ * What the tray app does, through TrayApp and Program as Main joins them, on the stand-in's
  * desktop: the pointer at 300,200 over an arrow, so a 56 px car shows in a 60 px window at 270,170.
  * Every TrayApp lives on one UI thread, as in the program: Mono's WinForms posts to the thread
  * that made the first control.

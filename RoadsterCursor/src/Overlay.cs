@@ -367,7 +367,7 @@ internal sealed class Overlay : IDisposable
                 { frameStale = true; lastMove = tMs; }
                 // The car cursor is replaced at most once every 40 ms, however often the frame
                 // changes.
-                if (frameStale && tMs - lastShowCar >= 40)
+                if (frameStale && tMs - lastShowCar >= SwapIntervalMs)
                 { CursorGuard.ShowCar(_bits, _win); lastShowCar = tMs; frameStale = false; }
                 continue;
             }
